@@ -44,8 +44,8 @@ public sealed class DomainUsage
     /// <summary>Recipients whose primary address uses the domain: "display name", type, primary SMTP.</summary>
     public List<(string Name, string Type, string Primary)> Primary { get; } = new();
 
-    /// <summary>Recipients who still carry the proxy address: name, identity, type, local part.</summary>
-    public List<(string Name, string Identity, string Type, string Local)> Secondary { get; } = new();
+    /// <summary>Recipients who still carry the proxy address: name, identity, type, address.</summary>
+    public List<(string Name, string Identity, string Type, string Address)> Secondary { get; } = new();
 
     /// <summary>Address policies with a template on the domain.</summary>
     public List<string> Policies { get; } = new();

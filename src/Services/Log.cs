@@ -4,8 +4,6 @@ using System.Windows;
 
 namespace ExchangeCertManager.Services;
 
-public enum LogLevel { Info, Success, Warning, Error }
-
 /// <summary>One thing the app did or noticed. <see cref="TimeText"/>/<see cref="LevelText"/> are for the viewer and the file.</summary>
 public sealed record LogEntry(DateTime Time, LogLevel Level, string Message)
 {

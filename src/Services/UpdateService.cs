@@ -244,7 +244,7 @@ public static class UpdateService
         // Empty and missing paths are skipped. Paths are compared in full form and
         // case-insensitively, so the file just updated is never copied onto itself, and a copy
         // listed twice is copied only once.
-        foreach (var other in new[] { AppPaths.InstalledExe, RenewalTask.Info()?.ExePath ?? "" }
+        foreach (var other in new[] { AppPaths.InstalledExe, RenewalTask.Info()?.Command ?? "" }
                      .Where(p => p.Length > 0 && File.Exists(p))
                      .Select(Path.GetFullPath)
                      .Where(p => !p.Equals(Path.GetFullPath(updatedExe), StringComparison.OrdinalIgnoreCase))

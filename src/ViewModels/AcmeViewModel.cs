@@ -166,7 +166,7 @@ public sealed partial class AcmeViewModel : PageViewModel
         string last = task.LastRun is { } l ? $"Last run {l:g}: {RenewalTask.ResultText(task.LastResult)}." : "It hasn't run yet.";
         string next = task.NextRun is { } next2 ? $" Next run {next2:g}." : "";
         // 30 is display text only here; it sets no threshold.
-        TaskStatus = $"The daily renewal task runs as {task.UserId}{(task.IsGmsa ? " (gMSA)" : "")} and renews anything within " +
+        TaskStatus = $"The daily renewal task runs as {task.Principal}{(task.IsGmsa ? " (gMSA)" : "")} and renews anything within " +
                      $"{30} days of expiry. {last}{next}";
         // Set UseGmsa before TaskUser. OnUseGmsaChanged may put the default gMSA name into
         // TaskUser, and the next line then replaces it with the account the registered task
@@ -174,7 +174,7 @@ public sealed partial class AcmeViewModel : PageViewModel
         if (task.IsGmsa)
         {
             UseGmsa = true;
-            TaskUser = task.UserId;
+            TaskUser = task.Principal;
         }
     }
 
@@ -285,7 +285,7 @@ public sealed partial class AcmeViewModel : PageViewModel
         List<AcmeServerRow> servers = Servers.Where(s => s.IsSelected).ToList();
         List<string> deployServices = Services.Selected();
         if (domains.Count == 0) { AppState.Inform("Add the names the certificate should cover."); return; }
-        string nameProblem = ValidateNames(domains, deploy: true);
+        string nameProblem = ValidateNames(domains, allowWildcard: true);
         if (nameProblem != null) { AppState.Inform(nameProblem); return; }
         if (InternalNameWarning(domains) is string internalNameProblem) { AppState.Inform(internalNameProblem); return; }
         // Only checks for an @; the address is trimmed when the renewal is built.
