@@ -11,12 +11,12 @@ public sealed class ExchangeSession : IDisposable
 {
     public string ConnectedServer { get; }
     public string ConnectedAs { get; }
-    public PSCredential Credential { get; }
+    public PSCredential? Credential { get; }
 
     private readonly Runspace _runspace;     // only ever used on worker threads
     private readonly SemaphoreSlim _gate = new(1, 1);    // one command at a time on the runspace
 
-    private ExchangeSession(Runspace runspace, string server, string connectedAs, PSCredential credential)
+    private ExchangeSession(Runspace runspace, string server, string connectedAs, PSCredential? credential)
     {
         _runspace = runspace;
         ConnectedServer = server;
@@ -26,10 +26,41 @@ public sealed class ExchangeSession : IDisposable
 
     private const string ExchangeShellUri = "http://schemas.microsoft.com/powershell/Microsoft.Exchange";
 
-    /// <summary>Runs one command on the session (optionally piped through Select-Object), one command at a time.</summary>
-    public async Task<IReadOnlyList<PSObject>> InvokeAsync(string command, IDictionary<string, object?>? parameters = null,
+    /// <summary>
+    /// Opens the server's Exchange PowerShell endpoint over Kerberos, as the credential given or, with none, as
+    /// the current Windows sign-in.
+    /// </summary>
+    public static async Task<ExchangeSession> ConnectAsync(string server, PSCredential? credential = null)
+    {
+        server = server.Trim();
+        var info = new WSManConnectionInfo(new Uri($"http://{server}/PowerShell/"), ExchangeShellUri, credential)
+        {
+            AuthenticationMechanism = AuthenticationMechanism.Kerberos,
+        };
+
+        // Opened on a worker thread, like every command that runs on it later. A runspace that
+        // fails to open is disposed, so a failed connect leaves nothing open.
+        var runspace = await Task.Run(() =>
+        {
+            var r = RunspaceFactory.CreateRunspace(info);
+            try { r.Open(); return r; }
+            catch (Exception e)
+            {
+                r.Dispose();
+                throw new InvalidOperationException($"Couldn't connect to {server}: {e.Message}", e);
+            }
+        });
+
+        var connectedAs = credential?.UserName ?? $"{Environment.UserDomainName}\\{Environment.UserName}";
+        Log.Success($"Connected to {server} as {connectedAs}");
+        return new ExchangeSession(runspace, server, connectedAs, credential);
+    }
+
+    /// <summary>Runs one command on the session (optionally piped through Select-Object), one command at a time.
+    /// With <paramref name="wrapErrors"/>, non-terminating errors are logged as warnings and the result is returned.</summary>
+    public async Task<IReadOnlyList<PSObject>> InvokeAsync(string command, Dictionary<string, object?>? parameters = null,
                                                            bool quiet = false, CancellationToken ct = default,
-                                                           IReadOnlyList<string>? select = null)
+                                                           IReadOnlyList<string>? properties = null, bool wrapErrors = false)
     {
         // The gate is taken before the try, so a wait cancelled by ct never releases a slot it
         // didn't get.
@@ -54,8 +85,8 @@ public sealed class ExchangeSession : IDisposable
 
                 // Select-Object is appended as a second pipeline stage, so only the listed
                 // properties come back.
-                if (select is { Count: > 0 })
-                    ps.AddCommand("Select-Object").AddParameter("Property", select.ToArray());
+                if (properties is { Count: > 0 })
+                    ps.AddCommand("Select-Object").AddParameter("Property", properties.ToArray());
 
                 if (!quiet)
                     Log.Info("> " + Describe(command, parameters));
@@ -73,7 +104,10 @@ public sealed class ExchangeSession : IDisposable
                 {
                     // Distinct drops repeats, e.g. the same error raised once per object.
                     string message = string.Join(" | ", ps.Streams.Error.Select(e => e.Exception?.Message ?? e.ToString()).Distinct());
-                    throw new ExchangeCommandException(command, message);
+                    // The caller judges the result itself, e.g. an empty answer for a missing
+                    // certificate, so the errors are only logged.
+                    if (wrapErrors) Log.Warn($"{command}: {message}");
+                    else throw new ExchangeCommandException(command, message);
                 }
 
                 return (IReadOnlyList<PSObject>)output.Where(r => r is not null).ToList();

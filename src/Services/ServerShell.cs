@@ -10,7 +10,7 @@ namespace ExchangeCertManager.Services;
 /// </summary>
 public static class ServerShell
 {
-    public static async Task RunAsync(string server, PSCredential credential, string script)
+    public static async Task RunAsync(string server, PSCredential? credential, string script)
     {
         // Uses plain HTTP on 5985 with Kerberos and the Exchange session's credential. Opening may
         // take up to 30 s, and each operation up to 5 minutes.
