@@ -12,6 +12,14 @@ public sealed partial class SelectableServer(ExchangeServerInfo server, bool sel
     [ObservableProperty] private bool _isSelected = selected;
 }
 
+/// <summary>A kind of virtual directory, ticked when its URLs are to be changed.</summary>
+public sealed partial class VdirKindPick(string key, string label, bool selected = true) : ObservableObject
+{
+    public string Key { get; } = key;
+    public string Label { get; } = label;
+    [ObservableProperty] private bool _isSelected = selected;
+}
+
 /// <summary>Which Exchange services a certificate is assigned to.</summary>
 public sealed partial class ServiceSelection : ObservableObject
 {
