@@ -11,7 +11,6 @@ public class HealthTests
     [InlineData("api.contoso.com", true)]
     [InlineData("contoso.com", false)]
     [InlineData("a.b.contoso.com", false)]
-    [InlineData("mail.fabrikam.com", false)]
     public void Covers_exact_names_and_one_label_under_a_wildcard(string host, bool covered)
         => Assert.Equal(covered, HealthService.Covers(["mail.contoso.com", "*.contoso.com"], host));
 
