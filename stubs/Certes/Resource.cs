@@ -5,14 +5,12 @@ public enum AuthorizationStatus { Pending, Valid, Invalid, Deactivated, Expired,
 
 public sealed class Identifier
 {
-    public string Type { get; set; } = "";
     public string Value { get; set; } = "";
 }
 
 /// <summary>A problem the CA reports.</summary>
 public sealed class AcmeError
 {
-    public string? Type { get; set; }
     public string? Detail { get; set; }
 }
 
