@@ -323,7 +323,7 @@ public sealed partial class AcmeViewModel : PageViewModel
             Domains = domains,
             Email = Email.Trim(),
             Staging = Staging,
-            ConnectServer = State.Session.ConnectedServer,
+            ConnectServer = State.Session?.ConnectedServer ?? "",
             Servers = servers.Select(r => r.Name).ToList(),
             Webroots = servers.ToDictionary(r => r.Name, r => r.Webroot.Trim()),
             Services = deployServices,
