@@ -28,12 +28,11 @@ public static class AppPaths
     public static bool IsInstalledCopy(string? exe) =>
         exe is not null && string.Equals(Path.GetFullPath(exe), InstalledExe, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Creates a folder the task can trust: admins and SYSTEM have full control, nobody else gets anything.</summary>
+    /// <summary>Creates a folder the task can trust, or locks down one that is already there: admins and SYSTEM
+    /// have full control, nobody else gets anything.</summary>
     public static void EnsureSecureDirectory(string path)
     {
         var dir = new DirectoryInfo(path);
-        // An existing folder is left as it is. Its permissions are neither checked nor changed.
-        if (dir.Exists) return;
 
         var security = new DirectorySecurity();
         // Protected with no inheritance, so no rule from the parent folder carries over.
@@ -44,6 +43,15 @@ public static class AppPaths
                 new SecurityIdentifier(sid, null), FileSystemRights.FullControl,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None, AccessControlType.Allow));
+
+        // A folder that is already there may have been made first by anyone, so it gets the same entries and
+        // Administrators as its owner in place of whatever it had.
+        if (dir.Exists)
+        {
+            security.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
+            dir.SetAccessControl(security);
+            return;
+        }
 
         dir.Create(security);
     }
