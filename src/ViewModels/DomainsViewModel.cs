@@ -261,8 +261,15 @@ public sealed partial class DomainsViewModel : PageViewModel
             return;
         }
 
+        // The kept pick can be gone from a reloaded list, for example once it has been retired.
+        var domain = Domains.FirstOrDefault(d => d.DomainName == target);
+        if (domain == null)
+        {
+            AppState.Inform($"{target} is no longer an accepted domain. Choose the domain that should be everyone's primary address.");
+            return;
+        }
+
         Steps.Clear();
-        var domain = Domains.First(d => d.DomainName == target);
         // The default-domain step comes first. ApplyPlanAsync runs the steps in the same order as
         // this list.
         if (!domain.Default)
