@@ -220,7 +220,7 @@ public sealed partial class InventoryViewModel : PageViewModel
 
         // The in-use warning covers only the chosen servers, listing each one's own services, for
         // example "EX01 (IIS,SMTP)".
-        var inUse = g.Installs.Where(i => servers.Contains(i.Server) && i.HasServices)
+        var inUse = g.Installs.Where(i => servers.Contains(i.Server, StringComparer.OrdinalIgnoreCase) && i.HasServices)
                               .Select(i => $"{i.Server} ({i.Services})").ToList();
         var warning = inUse.Count > 0 ? $"\n\nIt's still assigned on {string.Join(", ", inUse)}. Assign the replacement first." : "";
 
