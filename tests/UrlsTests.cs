@@ -62,6 +62,10 @@ public class UrlsTests
         Assert.Equal("Warning", page.CoverageState);
         Assert.Contains("EX01: mail.contoso.com doesn't cover autodiscover.contoso.com", page.Coverage);
         Assert.True(page.ApplyCommand.CanExecute(null));
+        page.Servers[1].IsSelected = false;   // an unticked server voids the preview like a changed host
+        Assert.False(page.ApplyCommand.CanExecute(null));
+        page.PreviewCommand.Execute(null);
+        Assert.True(page.ApplyCommand.CanExecute(null));
         page.InternalHost = "owa.contoso.com";
         Assert.False(page.ApplyCommand.CanExecute(null));
     }

@@ -24,6 +24,7 @@ public sealed partial class UrlsViewModel : PageViewModel
             Kinds.Add(new VdirKindPick(kind.Key, kind.Key == "OWA" ? "OWA" : kind.Key, true));
         Kinds.Add(new VdirKindPick("Outlook Anywhere", "Outlook Anywhere", true));
         Kinds.Add(new VdirKindPick("Autodiscover", "Autodiscover SCP", true));
+        foreach (var kind in Kinds) kind.PropertyChanged += OnPickChanged;
     }
 
     public override string Title => "Virtual directories";
@@ -64,6 +65,8 @@ public sealed partial class UrlsViewModel : PageViewModel
     partial void OnSetInternalChanged(bool value) => PreviewReady = false;
     partial void OnSetExternalChanged(bool value) => PreviewReady = false;
     partial void OnEcpExternalBlankChanged(bool value) => PreviewReady = false;
+    // Ticking or unticking a server or a service changes the plan too.
+    private void OnPickChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => PreviewReady = false;
 
     public override void OnShown()
     {
@@ -71,7 +74,12 @@ public sealed partial class UrlsViewModel : PageViewModel
         if (Servers.Count != State.Servers.Count)
         {
             Servers.Clear();
-            foreach (var s in State.Servers) Servers.Add(new SelectableServer(s, true));
+            foreach (var s in State.Servers)
+            {
+                var pick = new SelectableServer(s, true);
+                pick.PropertyChanged += OnPickChanged;
+                Servers.Add(pick);
+            }
         }
         // Refreshes automatically once, and only on a live connection that isn't demo or busy.
         if (!_loaded && State.IsConnected && !State.IsDemo && !State.IsBusy)
@@ -226,8 +234,8 @@ public sealed partial class UrlsViewModel : PageViewModel
     }
 
     /// <summary>
-    /// Needs a current preview with at least one change. Editing any host or option clears
-    /// PreviewReady.
+    /// Needs a current preview with at least one change. Editing any host or option, or ticking a
+    /// server or a service, clears PreviewReady.
     /// </summary>
     private bool CanApply() => PreviewReady && Changes.Count > 0;
 
