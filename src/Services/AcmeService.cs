@@ -303,7 +303,9 @@ public sealed class AcmeService
     public static void EnsureSecureDirectory(string path) => AppPaths.EnsureSecureDirectory(path);
 
     // Stored separately from the GUI's settings so a scheduled task can read them unattended.
-    public static List<AcmeRenewal> LoadRenewals()
+    // forSave is for callers that write the list back: an unreadable file throws for them, so it isn't
+    // overwritten with what little they add.
+    public static List<AcmeRenewal> LoadRenewals(bool forSave = false)
     {
         try
         {
@@ -311,7 +313,7 @@ public sealed class AcmeService
             // A file holding the JSON literal null yields an empty list too.
             return JsonSerializer.Deserialize<List<AcmeRenewal>>(File.ReadAllText(RenewalsFile)) ?? new();
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!forSave)
         {
             // An unreadable file reads as no renewals instead of throwing.
             Log.Error($"Couldn't read {RenewalsFile}: {ex.Message}");
@@ -328,9 +330,8 @@ public sealed class AcmeService
 
     public static void SaveRenewal(AcmeRenewal renewal)
     {
-        // If the file can't be read this starts from an empty list, and saving then leaves only
-        // this renewal in the file.
-        var all = LoadRenewals();
+        // If the file can't be read this throws, and the file keeps the renewals it holds.
+        var all = LoadRenewals(forSave: true);
         // Matches on Id or on the same set of names, order and case ignored: [b.com, A.com]
         // matches [a.com, b.com].
         var i = all.FindIndex(r => r.Id == renewal.Id || r.Domains.OrderBy(d => d)

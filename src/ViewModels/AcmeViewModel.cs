@@ -482,7 +482,7 @@ public sealed partial class AcmeViewModel : PageViewModel
 
         // This works on a fresh load from storage rather than the bound list, and removes by Id,
         // so only the selected entry disappears.
-        List<AcmeRenewal> all = AcmeService.LoadRenewals();
+        List<AcmeRenewal> all = AcmeService.LoadRenewals(forSave: true);
         all.RemoveAll(r => r.Id == renewal.Id);
         AcmeService.SaveRenewals(all);
         Log.Info("Removed renewal for " + renewal.DomainsText);
