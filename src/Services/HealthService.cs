@@ -40,7 +40,8 @@ public sealed class HealthService
         CheckExpiry(groups, items);
 
         progress?.Report("Checking the Exchange Auth certificate");
-        await CheckAuthCertificateAsync(groups, servers, items);
+        // Unreadable servers are left out, so they aren't reported as missing the Auth certificate.
+        await CheckAuthCertificateAsync(groups, servers.Where(s => !failed.Contains(s.Name)).ToList(), items);
 
         // Each server's certificate needs to cover what clients and mail flow use.
         foreach (var server in servers.Where(s => !failed.Contains(s.Name)))
@@ -227,7 +228,11 @@ public sealed class HealthService
                 CheckPinnedCertificate("Receive", c.Str("Name"), c.Str("Identity"), new[] { server.Name }, tls, local, items);
             }
         }
-        catch (Exception ex) { Log.Warn($"Get-ReceiveConnector on {server.Name}: {ex.Message}"); }
+        catch (Exception ex)
+        {
+            Log.Warn($"Get-ReceiveConnector on {server.Name}: {ex.Message}");
+            items.Add(new HealthItem(HealthSeverity.Warning, "Mail flow", server.Name, "Couldn't read the receive connectors", ex.Message));
+        }
     }
 
     private async Task CheckSendConnectorsAsync(List<CertificateGroup> groups, List<HealthItem> items)
@@ -244,7 +249,11 @@ public sealed class HealthService
                 CheckPinnedCertificate("Send", c.Str("Name"), c.Str("Identity") is { Length: > 0 } s ? s : c.Str("Name"), servers, tls, groups, items);
             }
         }
-        catch (Exception ex) { Log.Warn($"Get-SendConnector: {ex.Message}"); }
+        catch (Exception ex)
+        {
+            Log.Warn($"Get-SendConnector: {ex.Message}");
+            items.Add(new HealthItem(HealthSeverity.Warning, "Mail flow", "", "Couldn't read the send connectors", ex.Message));
+        }
     }
 
     private static void CheckPinnedCertificate(string type, string name, string identity, IReadOnlyList<string> servers, string tls,
