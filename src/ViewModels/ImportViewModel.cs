@@ -34,6 +34,9 @@ public sealed partial class ImportViewModel : PageViewModel
 
     private byte[]? _bytes;
 
+    /// <summary>The name Check filled in, so another file doesn't keep it.</summary>
+    private string? _filledName;
+
     public ImportViewModel(MainViewModel main) : base(main) { }
 
     public override string Title => "Import PFX";
@@ -62,6 +65,7 @@ public sealed partial class ImportViewModel : PageViewModel
         IsValid = false;
         _bytes = null;
         Details = "";
+        if (FriendlyName == _filledName) FriendlyName = "";
     }
 
     [RelayCommand]
@@ -126,7 +130,7 @@ public sealed partial class ImportViewModel : PageViewModel
             // Filled only when empty, so a name the user typed survives a re-check. The fallback
             // looks like "Imported host.example.com 2030-01".
             if (FriendlyName.Length == 0)
-                FriendlyName = leaf.FriendlyName is { Length: > 0 } f
+                FriendlyName = _filledName = leaf.FriendlyName is { Length: > 0 } f
                     ? f
                     : $"Imported {leaf.GetNameInfo(X509NameType.DnsName, false)} {DateTime.Now:yyyy-MM}";
 
