@@ -127,7 +127,7 @@ public sealed class AcmeService
 
                 // Holds only records actually created, so the finally block removes exactly those
                 // even if an add fails midway.
-                var added = new List<(string id, string zoneId, string name)>();
+                var added = new List<(string zoneId, string recordId, string name)>();
                 try
                 {
                     // With nothing pending, both branches are skipped and neither a Cloudflare
@@ -138,8 +138,8 @@ public sealed class AcmeService
                         foreach (var (name, txt) in records)
                         {
                             progress?.Report($"Adding {name} in Cloudflare");
-                            var (id, zoneId) = await cf.AddTxtAsync(name, txt, ct);
-                            added.Add((id, zoneId, name));
+                            var (zoneId, recordId) = await cf.AddTxtAsync(name, txt, ct);
+                            added.Add((zoneId, recordId, name));
                         }
                         // Wait until the records are visible before validating.
                         await CloudflareDns.WaitForRecordsAsync(records, progress, ct);
@@ -169,8 +169,8 @@ public sealed class AcmeService
                     {
                         // Resolved again the same way as when adding.
                         var cf = Cloudflare ?? CloudflareDns.FromSavedToken();
-                        foreach (var (id, zoneId, name) in added)
-                            await cf.RemoveAsync(id, zoneId, name);
+                        foreach (var (zoneId, recordId, name) in added)
+                            await cf.RemoveAsync(zoneId, recordId, name);
                     }
                 }
             }
