@@ -145,13 +145,13 @@ public sealed partial class HealthViewModel : PageViewModel
         bool urgent = item.Severity == HealthSeverity.Error || item.Title.StartsWith("No Exchange Auth", StringComparison.Ordinal);
         var choice = AuthRenewDialog.Show(all.Select(s => s.Name).ToList(), urgent);
         if (choice == null) return false;
-        var (scope, restart) = choice.Value;
+        var (server, immediate) = choice.Value;
 
         // Stays null unless the renewal returns a thumbprint.
         string? thumb = null;
         bool done = await State.RunAsync("Renewing the Auth certificate", async () =>
         {
-            thumb = await State.Fixes.RenewAuthCertificateAsync(scope, all, restart, progress);
+            thumb = await State.Fixes.RenewAuthCertificateAsync(server, all, immediate, progress);
             await State.RefreshAsync();
         });
 
@@ -159,7 +159,7 @@ public sealed partial class HealthViewModel : PageViewModel
         // the caller runs the checks again.
         if (!done) return true;
 
-        string msg = restart
+        string msg = immediate
             ? $"The new Auth certificate ({thumb}) is active. If you're hybrid, run the Hybrid Configuration Wizard again."
             : $"The new Auth certificate ({thumb}) is staged and becomes active on its own from {DateTime.Now.Add(FixService.StagingDelay):dddd d MMM HH:mm}. " +
               "Afterwards, come back to the Health check to clear the previous one, and re-run the Hybrid Configuration Wizard if you're hybrid.";

@@ -364,10 +364,10 @@ namespace ExchangeCertManager.ViewModels
                 // the splash window.
                 exe = await UpdateService.DownloadAndInstallAsync(
                     info,
-                    new Progress<(string Text, double?)>(p =>
+                    new Progress<(string Status, double? Percent)>(p =>
                     {
-                        splash.SetStatus(p.Text);
-                        splash.SetProgress(p.Item2);
+                        splash.SetStatus(p.Status);
+                        splash.SetProgress(p.Percent);
                     }));
 
                 splash.SetStatus("Updated to " + info.Version + ". Restarting…");

@@ -253,7 +253,7 @@ public sealed partial class UrlsViewModel : PageViewModel
         // Copies the changes before applying, so the list sent to ApplyAsync and the counts in the
         // final message stay fixed while Load rebuilds the entries.
         var changes = Changes.ToList();
-        var failed = new List<(VdirChange, string)>();
+        var failed = new List<(VdirChange Change, string Error)>();
         // When RunAsync returns false, the summary below is skipped.
         if (!await State.RunAsync("Applying the URLs", async () =>
         {
@@ -270,6 +270,6 @@ public sealed partial class UrlsViewModel : PageViewModel
                             "balancer if you haven't already, then run the Health check.");
         else
             AppState.Inform($"{changes.Count - failed.Count} of {changes.Count} applied. These failed:\n\n" +
-                            string.Join("\n", failed.Select(f => $"{f.Item1.Entry.Server} {f.Item1.Entry.Label}: {f.Item2}")));
+                            string.Join("\n", failed.Select(f => $"{f.Change.Entry.Server} {f.Change.Entry.Label}: {f.Error}")));
     }
 }
