@@ -53,7 +53,7 @@ public sealed partial class AcmeViewModel : PageViewModel
         // left alone.
         if (value && !TaskUser.TrimEnd().EndsWith('$'))
         {
-            TaskUser = Environment.UserDomainName + "\\gMSA_ExchCert$";
+            TaskUser = Environment.UserDomainName + "\\" + DefaultGmsaName + "$";
         }
     }
     [ObservableProperty]
@@ -164,10 +164,9 @@ public sealed partial class AcmeViewModel : PageViewModel
         if (task == null) { TaskStatus = "No renewal task is registered yet."; return; }
 
         string last = task.LastRun is { } l ? $"Last run {l:g}: {RenewalTask.ResultText(task.LastResult)}." : "It hasn't run yet.";
-        string next = task.NextRun is { } next2 ? $" Next run {next2:g}." : "";
-        // 30 is display text only here; it sets no threshold.
+        string next = task.NextRun is { } n ? $" Next run {n:g}." : "";
         TaskStatus = $"The daily renewal task runs as {task.Principal}{(task.IsGmsa ? " (gMSA)" : "")} and renews anything within " +
-                     $"{30} days of expiry. {last}{next}";
+                     $"{RenewalRunner.RenewWithinDays} days of expiry. {last}{next}";
         // Set UseGmsa before TaskUser. OnUseGmsaChanged may put the default gMSA name into
         // TaskUser, and the next line then replaces it with the account the registered task
         // actually uses.
