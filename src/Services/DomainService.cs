@@ -94,7 +94,7 @@ public sealed class DomainService
            .Select(o => new AcceptedDomainInfo
            {
                Name = o.Str("Name"),
-               DomainName = ((string.IsNullOrEmpty(o.Str("DomainName")) ? o.Str("Name") : o.Str("DomainName")) ?? "").ToLowerInvariant(),
+               DomainName = (string.IsNullOrEmpty(o.Str("DomainName")) ? o.Str("Name") : o.Str("DomainName")).ToLowerInvariant(),
                DomainType = DomainTypeName(o.Str("DomainType")),
                Default = o.Bool("Default"),
            })

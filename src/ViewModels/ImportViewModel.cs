@@ -102,7 +102,7 @@ public sealed partial class ImportViewModel : PageViewModel
 
             // The first certificate with a private key is taken as the leaf. The others are
             // counted as chain certificates below.
-            var leaf = imported.Cast<X509Certificate2>().FirstOrDefault(c => c.HasPrivateKey)
+            var leaf = imported.FirstOrDefault(c => c.HasPrivateKey)
                        ?? throw new InvalidOperationException(
                            "This file has no private key, so Exchange can't use it. " +
                            "Export it again with the private key.");
@@ -212,7 +212,7 @@ public sealed partial class ImportViewModel : PageViewModel
         // Only open the file to learn its thumbprint; the server does the real import.
         var probe = new X509Certificate2Collection();
         probe.Import(bytes, Password, X509KeyStorageFlags.EphemeralKeySet);
-        var thumb = probe.Cast<X509Certificate2>().First(c => c.HasPrivateKey).Thumbprint;
+        var thumb = probe.First(c => c.HasPrivateKey).Thumbprint;
 
         // Thumbprints are compared ignoring case. A match skips the import but still returns the
         // thumbprint, so services are bound and a repeat run only rebinds.

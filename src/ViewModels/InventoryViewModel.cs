@@ -17,8 +17,7 @@ public sealed partial class InventoryViewModel : PageViewModel
 {
     public InventoryViewModel(MainViewModel main) : base(main)
     {
-        var view = new ListCollectionView(State.Inventory) { Filter = Include };
-        Items = view;
+        Items = new ListCollectionView(State.Inventory) { Filter = Include };
     }
 
     public override string Title => "Certificates";

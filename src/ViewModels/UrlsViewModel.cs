@@ -21,7 +21,7 @@ public sealed partial class UrlsViewModel : PageViewModel
     public UrlsViewModel(MainViewModel main) : base(main)
     {
         foreach (var kind in VirtualDirectoryService.UrlKinds)
-            Kinds.Add(new VdirKindPick(kind.Key, kind.Key == "OWA" ? "OWA" : kind.Key, true));
+            Kinds.Add(new VdirKindPick(kind.Key, kind.Key, true));
         Kinds.Add(new VdirKindPick("Outlook Anywhere", "Outlook Anywhere", true));
         Kinds.Add(new VdirKindPick("Autodiscover", "Autodiscover SCP", true));
         foreach (var kind in Kinds) kind.PropertyChanged += OnPickChanged;
