@@ -51,7 +51,7 @@ public sealed class CertificateService
         {
             // The raw object is searched because its type names and property names show what the
             // projection failed to map.
-            var first = results.First(o => PSObjectExtensions.Str(o, "Thumbprint").Length == 0);
+            var first = results.First(o => o.Str("Thumbprint").Length == 0);
             Log.Warn($"Get-ExchangeCertificate on {server} returned a certificate without a thumbprint " +
                      $"(type {string.Join(" / ", first.TypeNames.Take(2))}; properties {string.Join(", ", first.Properties.Select(p => p.Name).Take(20))}). It's left out.");
             certificates.RemoveAll(c => c.Thumbprint.Length == 0);

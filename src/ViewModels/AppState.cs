@@ -19,11 +19,11 @@ public sealed partial class AppState : ObservableObject
     [ObservableProperty] private bool _isBusy;
     [ObservableProperty] private string _busyText = "";
 
-    public ExchangeCertManager.Services.CertificateService? Certs { get; private set; }
-    public ExchangeCertManager.Services.HealthService? Health { get; private set; }
-    public ExchangeCertManager.Services.VirtualDirectoryService? Vdirs { get; private set; }
-    public ExchangeCertManager.Services.DomainService? Domains { get; private set; }
-    public ExchangeCertManager.Services.FixService? Fixes { get; private set; }
+    public CertificateService? Certs { get; private set; }
+    public HealthService? Health { get; private set; }
+    public VirtualDirectoryService? Vdirs { get; private set; }
+    public DomainService? Domains { get; private set; }
+    public FixService? Fixes { get; private set; }
 
     /// <summary>True when browsing without being connected (demo data).</summary>
     public bool IsDemo => DemoConnection is not null && Session is null;
@@ -63,8 +63,8 @@ public sealed partial class AppState : ObservableObject
     {
         // Certs must be assigned before Health and Fixes, because both take it. A null session
         // clears every service.
-        Certs = value is null ? null : new ExchangeCertManager.Services.CertificateService(value);
-        Health = value is null || Certs is null ? null : new ExchangeCertManager.Services.HealthService(value, Certs);
+        Certs = value is null ? null : new CertificateService(value);
+        Health = value is null || Certs is null ? null : new HealthService(value, Certs);
         Vdirs = value is null ? null : new VirtualDirectoryService(value);
         Domains = value is null ? null : new DomainService(value);
         Fixes = value is null || Certs is null ? null : new FixService(value, Certs);
