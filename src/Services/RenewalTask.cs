@@ -118,7 +118,7 @@ $@"<?xml version=""1.0"" encoding=""UTF-16""?>
             // Anything that isn't 1 to 4 shows as Unknown.
             string stateName = state switch { 1 => "Disabled", 2 => "Queued", 3 => "Ready", 4 => "Running", _ => "Unknown" };
             return new RenewalTaskInfo(principal, principal.EndsWith('$'),
-                NormaliseDueDate(lastRun), result, NormaliseDueDate(nextRun), stateName, command);
+                NormaliseRunTime(lastRun), result, NormaliseRunTime(nextRun), stateName, command);
         }
         catch
         {
@@ -132,7 +132,7 @@ $@"<?xml version=""1.0"" encoding=""UTF-16""?>
     /// An unset run time comes back as an early placeholder date; anything before
     /// the year 2000 is treated as no time at all.
     /// </summary>
-    private static DateTime? NormaliseDueDate(DateTime s) => s.Year >= 2000 ? s : null;
+    private static DateTime? NormaliseRunTime(DateTime time) => time.Year >= 2000 ? time : null;
 
     /// <summary>
     /// Works out the actual Windows account a gMSA resolves to (e.g.

@@ -42,8 +42,8 @@ public sealed class VirtualDirectoryService(ExchangeSession session)
                 {
                     // ADPropertiesOnly reads the settings from Active Directory only, so the
                     // server's IIS doesn't have to be reached.
-                    var pipe = new Dictionary<string, object?> { ["Server"] = server.Name, ["ADPropertiesOnly"] = null };
-                    var objects = await _session.InvokeAsync(k.GetCommand, pipe);
+                    var parameters = new Dictionary<string, object?> { ["Server"] = server.Name, ["ADPropertiesOnly"] = null };
+                    var objects = await _session.InvokeAsync(k.GetCommand, parameters);
                     foreach (var o in objects)
                         result.Add(new VdirEntry
                         {
@@ -61,8 +61,8 @@ public sealed class VirtualDirectoryService(ExchangeSession session)
             // Outlook Anywhere has hostname settings rather than a URL.
             try
             {
-                var pipe = new Dictionary<string, object?> { ["Server"] = server.Name, ["ADPropertiesOnly"] = null };
-                foreach (var o in await _session.InvokeAsync("Get-OutlookAnywhere", pipe))
+                var parameters = new Dictionary<string, object?> { ["Server"] = server.Name, ["ADPropertiesOnly"] = null };
+                foreach (var o in await _session.InvokeAsync("Get-OutlookAnywhere", parameters))
                     result.Add(new VdirEntry
                     {
                         Server = server.Name,
@@ -81,8 +81,8 @@ public sealed class VirtualDirectoryService(ExchangeSession session)
             try
             {
                 // Get-ClientAccessService names the server by Identity, not Server.
-                var pipe = new Dictionary<string, object?> { ["Identity"] = server.Name };
-                foreach (var o in await _session.InvokeAsync("Get-ClientAccessService", pipe))
+                var parameters = new Dictionary<string, object?> { ["Identity"] = server.Name };
+                foreach (var o in await _session.InvokeAsync("Get-ClientAccessService", parameters))
                     result.Add(new VdirEntry
                     {
                         Server = server.Name,

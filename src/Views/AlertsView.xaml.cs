@@ -18,8 +18,8 @@ public partial class AlertsView : UserControl
         {
             // Unhooking the old view model keeps a replaced one from blanking this box after its
             // own save.
-            if (e.OldValue is AlertsViewModel a) a.Smtp2GoKeySaved -= ClearKey;
-            if (e.NewValue is AlertsViewModel b) b.Smtp2GoKeySaved += ClearKey;
+            if (e.OldValue is AlertsViewModel old) old.Smtp2GoKeySaved -= ClearKey;
+            if (e.NewValue is AlertsViewModel vm) vm.Smtp2GoKeySaved += ClearKey;
         };
     }
 
