@@ -51,8 +51,8 @@ public sealed record AlertMessage(string Subject, string Text, string Html);
 /// </summary>
 public static class AlertService
 {
-    private static readonly string StateFile = System.IO.Path.Combine(AppPaths.ProgramData, "alerts-state.json");
-    private static readonly string Smtp2GoKeyFile = System.IO.Path.Combine(AppPaths.ProgramData, "smtp2go.key");
+    private static readonly string StateFile = Path.Combine(AppPaths.ProgramData, "alerts-state.json");
+    private static readonly string Smtp2GoKeyFile = Path.Combine(AppPaths.ProgramData, "smtp2go.key");
     private const string Smtp2GoEndpoint = "https://api.smtp2go.com/v3/email/send";
 
     /// <summary>
